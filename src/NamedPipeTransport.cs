@@ -130,11 +130,11 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
                 do
                 {
                     int bytesRead = await pipeServer.ReadAsync(buffer, 0, buffer.Length, token);
-                    // A zero-byte read ends the inner loop; the outer loop then exits once
-                    // IsConnected turns false.
-                    if (bytesRead == 0) break; // Client disconnected
+                    // A zero-byte read means the client left; IsConnected does not turn false
+                    // by itself off Windows, so reading stops here.
+                    if (bytesRead == 0) return; // Client disconnected
                     await ms.WriteAsync(buffer.AsMemory(0, bytesRead), token);
-                } while (!pipeServer.IsMessageComplete);
+                } while (pipeServer.ReadMode == PipeTransmissionMode.Message && !pipeServer.IsMessageComplete);
 
                 // Decodes one pipe message; a multi-byte UTF-8 character split across pipe
                 // messages would not decode correctly.
@@ -228,6 +228,13 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
 
     private NamedPipeServerStream CreateNewPipeServer()
     {
+        // Off Windows (Mono) a pipe is a Unix socket: it has neither message mode nor ACLs, and the
+        // delimiter framing carries the message boundaries.
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+                PipeOptions.Asynchronous, BUFFER_SIZE, BUFFER_SIZE);
+
         // Create security descriptor that allows the current user to access the pipe
         var pipeSecurity = new PipeSecurity();
 
@@ -251,7 +258,7 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
 
         // Message mode is required by ReadMessagesAsync, which relies on IsMessageComplete to
         // gather each write.
-        return NamedPipeServerStreamAcl.Create(
+        return new NamedPipeServerStream(
             pipeName,
             PipeDirection.InOut,
             NamedPipeServerStream.MaxAllowedServerInstances,

@@ -34,6 +34,9 @@ class Program
         try
         {
             await coordinator.Initialize();
+            // --dev applies the fixed dev configuration, for running without the main app.
+            if (args.Contains("--dev"))
+                coordinator.SetupDev();
             Console.WriteLine("Bridge started successfully.");
             Console.WriteLine("<||READY||>");
 
