@@ -209,7 +209,7 @@ void keybd_event(uint8_t bVk, uint8_t bScan, uint32_t dwFlags, uintptr_t dwExtra
         pending[pending_count].up = up;
         pending[pending_count].extra = dwExtraInfo;
         pending_count++;
-        XTestFakeKeyEvent(inject_display, keycode, up ? True : False, CurrentTime);
+        XTestFakeKeyEvent(inject_display, keycode, up ? False : True, CurrentTime);
         XSync(inject_display, False);
         pthread_mutex_unlock(&lock);
         return;
