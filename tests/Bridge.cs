@@ -29,7 +29,10 @@ public sealed class Bridge : IAsyncDisposable
     public static string Output { get { lock (output) return output.ToString(); } }
 
     public Coordinator? Coordinator { get; private set; }
-    readonly NamedPipeClientStream client = new(".", "aqua-bridge-pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+    readonly int outputStart = Output.Length;
+    /// <summary>What was printed since this bridge started.</summary>
+    public string Printed => Output.Substring(outputStart);
+    NamedPipeClientStream client = NewClient();
     readonly List<JsonNode> received = new();
 
     /// <summary>Starts a Coordinator, connects, and bootstraps it with the config unless null.</summary>
@@ -40,11 +43,45 @@ public sealed class Bridge : IAsyncDisposable
         await bridge.Coordinator.Initialize();
         bridge.Connect();
         if (bootstrap)
-        {
-            bridge.Send("bootstrap", new JsonObject { ["timestamp"] = "1", ["sessionId"] = "s1", ["version"] = "1", ["config"] = (config ?? DefaultConfig).DeepClone() });
-            bridge.Next("bootstrapAck");
-        }
+            bridge.Bootstrap(config ?? DefaultConfig);
         return bridge;
+    }
+
+    public JsonNode Bootstrap(JsonObject config, string sessionId = "s1")
+    {
+        Send("bootstrap", new JsonObject { ["timestamp"] = "1", ["sessionId"] = sessionId, ["version"] = "1", ["config"] = config.DeepClone() });
+        return Next("bootstrapAck");
+    }
+
+    /// <summary>A copy of the default config with the given fields changed.</summary>
+    public static JsonObject Config(Action<JsonObject> change)
+    {
+        var config = (JsonObject)DefaultConfig.DeepClone();
+        change(config);
+        return config;
+    }
+
+    /// <summary>Waits until the condition holds, or fails after the timeout.</summary>
+    public static void Eventually(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new Xunit.Sdk.XunitException($"condition not met within {timeoutMs} ms\n{Output}");
+            Thread.Sleep(50);
+        }
+    }
+
+    static NamedPipeClientStream NewClient() => new(".", "aqua-bridge-pipe", PipeDirection.InOut, PipeOptions.Asynchronous);
+
+    /// <summary>Leaves the pipe, as a restarted main app does, and connects again.</summary>
+    public void Reconnect()
+    {
+        client.Dispose();
+        Thread.Sleep(500);
+        client = NewClient();
+        Connect();
     }
 
     public void Connect()
