@@ -61,11 +61,17 @@ public sealed class Bridge : IAsyncDisposable
         return config;
     }
 
-    /// <summary>Waits until the condition holds, or fails after the timeout.</summary>
+    static bool Try(Func<bool> condition)
+    {
+        try { return condition(); }
+        catch (Exception) { return false; }
+    }
+
+    /// <summary>Waits until the condition holds, or fails after the timeout; a throw counts as not yet.</summary>
     public static void Eventually(Func<bool> condition, int timeoutMs = 5000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
+        while (!Try(condition))
         {
             if (DateTime.UtcNow > deadline)
                 throw new Xunit.Sdk.XunitException($"condition not met within {timeoutMs} ms\n{Output}");
