@@ -16,11 +16,8 @@ namespace FlaUI.Core.Definitions
 {
     public enum ControlType
     {
-        Unknown, AppBar, Button, Calendar, CheckBox, ComboBox, Custom, DataGrid, DataItem, Document,
-        Edit, Group, Header, HeaderItem, Hyperlink, Image, List, ListItem, MenuBar, Menu, MenuItem,
-        Pane, ProgressBar, RadioButton, ScrollBar, SemanticZoom, Separator, Slider, Spinner,
-        SplitButton, StatusBar, Tab, TabItem, Table, Text, Thumb, TitleBar, ToolBar, ToolTip, Tree,
-        TreeItem, Window
+        Unknown, Button, Custom, Document, Edit, Group, Image, ListItem, MenuBar, MenuItem, Pane,
+        ScrollBar, Separator, StatusBar, Tab, TabItem, Text, Thumb, ToolBar, Tree, TreeItem, Window
     }
 
     public enum TextPatternRangeEndpoint { Start, End }
@@ -32,16 +29,16 @@ namespace FlaUI.Core
     public class AutomationProperty<T>
     {
         private readonly T value;
+        private readonly bool isSupported;
 
         public AutomationProperty(T value, bool isSupported)
         {
             this.value = value;
-            IsSupported = isSupported;
+            this.isSupported = isSupported;
         }
 
-        public bool IsSupported { get; }
-        public T Value => IsSupported ? value : throw new InvalidOperationException("Property not supported");
-        public T ValueOrDefault => IsSupported ? value : default!;
+        public T Value => isSupported ? value : throw new InvalidOperationException("Property not supported");
+        public T ValueOrDefault => isSupported ? value : default!;
     }
 
     /// <summary>A pattern that an element may or may not support.</summary>

@@ -7,9 +7,9 @@ using System.Text.Json.Nodes;
 
 namespace NAudio.CoreAudioApi
 {
-    public enum DataFlow { Render, Capture, All }
+    public enum DataFlow { Render }
 
-    public enum Role { Console, Multimedia, Communications }
+    public enum Role { Multimedia }
 
     public class MMDeviceEnumerator : IDisposable
     {
@@ -63,7 +63,7 @@ namespace NAudio.CoreAudioApi
         public AudioSessionControl this[int index] => sessions[index];
     }
 
-    public class AudioSessionControl : IDisposable
+    public class AudioSessionControl
     {
         internal AudioSessionControl(string path, int index, uint processId)
         {
@@ -73,8 +73,6 @@ namespace NAudio.CoreAudioApi
 
         public uint GetProcessID { get; }
         public SimpleAudioVolume SimpleAudioVolume { get; }
-
-        public void Dispose() { }
     }
 
     /// <summary>Reads and writes one session's "mute" in the file.</summary>

@@ -25,8 +25,8 @@ public class GlobalKeyboardHookEventArgs : EventArgs
 }
 
 /// <summary>
-/// A low-level (WH_KEYBOARD_LL) keyboard hook. It is called on the thread that installed it, which
-/// must run a message loop.
+/// A low-level (WH_KEYBOARD_LL) keyboard hook. On Windows it is called on the thread that installed
+/// it, which must run a message loop.
 /// </summary>
 public sealed class GlobalKeyboardHook : IDisposable
 {
