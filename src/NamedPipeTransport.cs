@@ -21,6 +21,7 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
 
     private readonly string pipeName;
     private NamedPipeServerStream? pipeServer;
+    private readonly object serverLock = new object();
     private Action<string>? messageHandler;
     private CancellationTokenSource? cancellationSource;
     private readonly AquaLogger logger;
@@ -97,13 +98,16 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
             }
             finally
             {
+                // Locked with Disconnect, which may run at the same moment when the client leaves
+                // as the bridge shuts down; a server stream must not be disconnected twice at once.
+                lock (serverLock)
                 if (pipeServer != null)
                 {
                     if (pipeServer.IsConnected)
                     {
                         pipeServer.Disconnect();
                     }
-                    await pipeServer.DisposeAsync();
+                    pipeServer.Dispose();
 
                     // Only recreate the server if we're not shutting down
                     if (!token.IsCancellationRequested)
@@ -214,6 +218,7 @@ public class NamedPipeTransport : IMessageTransport, IAsyncDisposable, IDisposab
     {
         cancellationSource?.Cancel();
 
+        lock (serverLock)
         if (pipeServer != null)
         {
             if (pipeServer.IsConnected)

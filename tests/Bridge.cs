@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -19,14 +20,16 @@ public sealed class Bridge : IAsyncDisposable
     };
     const string Delimiter = "<||EOM||>";
     static readonly StringBuilder output = new();
+    /// <summary>Writes with a lock on itself, so reading the output takes the same lock.</summary>
+    static readonly TextWriter writer = TextWriter.Synchronized(new StringWriter(output));
 
     static Bridge()
     {
-        Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
+        Console.SetOut(writer);
     }
 
     /// <summary>What the bridge printed and logged to the console so far.</summary>
-    public static string Output { get { lock (output) return output.ToString(); } }
+    public static string Output { get { lock (writer) return output.ToString(); } }
 
     public Coordinator? Coordinator { get; private set; }
     readonly int outputStart = Output.Length;
@@ -50,7 +53,11 @@ public sealed class Bridge : IAsyncDisposable
     public JsonNode Bootstrap(JsonObject config, string sessionId = "s1")
     {
         Send("bootstrap", new JsonObject { ["timestamp"] = "1", ["sessionId"] = sessionId, ["version"] = "1", ["config"] = config.DeepClone() });
-        return Next("bootstrapAck");
+        var ack = Next("bootstrapAck");
+        // The Coordinator counts as bootstrapped only once the ack has gone out.
+        if (Coordinator != null)
+            Eventually(() => (bool)typeof(Coordinator).GetField("isBootstrapped", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Coordinator));
+        return ack;
     }
 
     /// <summary>A copy of the default config with the given fields changed.</summary>

@@ -6,7 +6,9 @@ public class ProtocolTests
 {
     static Process StartProgram(string arguments, out List<string> startLines)
     {
-        var program = Process.Start(new ProcessStartInfo("mono", "Program.exe " + arguments)
+        // As a main app starts it: Ctrl+C (SIGINT) ends it even when this process runs with SIGINT
+        // ignored, as a background job of a non-interactive shell does.
+        var program = Process.Start(new ProcessStartInfo("env", "--default-signal=INT mono Program.exe " + arguments)
         {
             UseShellExecute = false,
             RedirectStandardOutput = true,
