@@ -94,7 +94,9 @@ namespace NAudio.CoreAudioApi
             {
                 var desktop = JsonNode.Parse(File.ReadAllText(path))!;
                 desktop["audioSessions"]![index]!["mute"] = value;
-                File.WriteAllText(path, desktop.ToJsonString(new() { WriteIndented = true }));
+                // Written beside it and moved over it in one step, so no reader sees it half written.
+                File.WriteAllText(path + ".new", desktop.ToJsonString(new() { WriteIndented = true }));
+                File.Replace(path + ".new", path, null);
             }
         }
     }

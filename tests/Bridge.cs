@@ -191,7 +191,12 @@ public sealed class Bridge : IAsyncDisposable
     public static string Desktop(JsonNode desktop)
     {
         var path = Path.Combine(Path.GetTempPath(), "bridge-desktop.json");
-        File.WriteAllText(path, desktop.ToJsonString());
+        // Moved over the last one in one step, so the bridge never reads it half written.
+        File.WriteAllText(path + ".new", desktop.ToJsonString());
+        if (File.Exists(path))
+            File.Replace(path + ".new", path, null);
+        else
+            File.Move(path + ".new", path);
         Environment.SetEnvironmentVariable("DESKTOP_JSON", path);
         return path;
     }
