@@ -60,6 +60,16 @@ public sealed class Bridge : IAsyncDisposable
         return ack;
     }
 
+    /// <summary>Waits until the bridge's keyboard has a shortcut with the key and listens again.</summary>
+    public void WaitForShortcut(uint key)
+    {
+        var keyboard = typeof(Coordinator).GetField("keyboardManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Coordinator);
+        var hotkeys = typeof(KeyboardManager).GetField("hotkeys", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Eventually(() => ((List<Hotkey>)hotkeys.GetValue(keyboard)).Any(hotkey => hotkey.AllKeyCodes.Contains(key)));
+        // The shortcuts are set up and listened for in one call on the UI thread.
+        UIThreadService.Instance.InvokeAsync(() => { }).Wait();
+    }
+
     /// <summary>A copy of the default config with the given fields changed.</summary>
     public static JsonObject Config(Action<JsonObject> change)
     {
@@ -91,8 +101,11 @@ public sealed class Bridge : IAsyncDisposable
     /// <summary>Leaves the pipe, as a restarted main app does, and connects again.</summary>
     public void Reconnect()
     {
+        int Waiting() => Printed.Split(new[] { "Waiting for client connection" }, StringSplitOptions.None).Length;
+        var waiting = Waiting();
         client.Dispose();
-        Thread.Sleep(500);
+        // The bridge takes the next client once it waits again, on a new server.
+        Eventually(() => Waiting() > waiting);
         client = NewClient();
         Connect();
     }

@@ -21,6 +21,7 @@ public class KeyboardTests
         await using var bridge = await Bridge.Start();
         Bridge.Keys("key Control_R");
         bridge.Next("pttStart");
+        Bridge.Eventually(() => bridge.Coordinator!.PTTState == PTTState.Active);
         Bridge.Keys("key Control_R");
         bridge.Next("pttLock");
         bridge.None("pttStop");
@@ -34,7 +35,7 @@ public class KeyboardTests
         await using var bridge = await Bridge.Start();
         Bridge.Keys("keydown space keydown Control_R keyup Control_R keyup space");
         bridge.Next("pttLock");
-        Thread.Sleep(300);
+        Bridge.Eventually(() => bridge.Coordinator!.PTTState == PTTState.Locked);
         Bridge.Keys("keydown space keydown Control_R keyup Control_R keyup space");
         bridge.Next("pttStop");
         bridge.None("pttStart");
@@ -49,6 +50,7 @@ public class KeyboardTests
         bridge.None("pttCancel");
         bridge.Send("pttStartRequest");
         bridge.Next("pttStart");
+        Bridge.Eventually(() => bridge.Coordinator!.PTTState == PTTState.Active);
         Bridge.Keys("key Escape");
         bridge.Next("pttCancel");
         bridge.Next("keyDown");
@@ -69,6 +71,8 @@ public class KeyboardTests
         bridge.Send("isRecordingShortcut", new JsonObject { ["isRecording"] = true });
         Bridge.Eventually(() => bridge.Printed.Contains("Is recording shortcut: True"));
         Bridge.Keys("keydown Control_R keyup Control_R");
+        // The bridge shows each key that it lets through while recording.
+        Bridge.Eventually(() => bridge.Printed.Contains("Recording shortcut: 163"));
         bridge.None("pttStart");
         bridge.Send("isRecordingShortcut", new JsonObject { ["isRecording"] = false });
         Bridge.Eventually(() => bridge.Printed.Contains("Is recording shortcut: False"));

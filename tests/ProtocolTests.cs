@@ -43,7 +43,17 @@ public class ProtocolTests
         {
             await using var client = new Bridge();
             client.Connect();
-            Thread.Sleep(500);
+            // Dev mode counts as bootstrapped once its config is set up; until then a start is
+            // refused. A heartbeat's ack follows the answer to the request before it.
+            Bridge.Eventually(() =>
+            {
+                client.Send("pttStartRequest");
+                client.Send("heartbeat", new JsonObject { ["timestamp"] = "1", ["sessionId"] = "dev" });
+                client.Next("heartbeatAck");
+                return client.TryNext("pttStart", 0) != null;
+            });
+            client.Send("pttCancelRequest");
+            client.Next("pttCancel");
             Bridge.Keys("keydown Control_R");
             client.Next("pttStart");
             Bridge.Keys("keyup Control_R");
@@ -82,8 +92,7 @@ public class ProtocolTests
     {
         await using var bridge = await Bridge.Start();
         bridge.Send("configurationChange", Bridge.Config(config => config["shortcuts"] = new JsonArray("F8")));
-        Bridge.Eventually(() => bridge.Printed.Contains("Received configuration change"));
-        Thread.Sleep(300);
+        bridge.WaitForShortcut(0x77);
         Bridge.Keys("keydown Control_R keyup Control_R");
         bridge.None("pttStart");
         Bridge.Keys("keydown F8");
