@@ -87,7 +87,7 @@ public class Hotkey
         ["Period"] = new uint[] { 0xBE },       // VK_OEM_PERIOD
         ["Slash"] = new uint[] { 0xBF },        // VK_OEM_2
         ["BracketLeft"] = new uint[] { 0xDB },  // VK_OEM_4
-        ["Backslash"] = new uint[] { 0xE2 },    // VK_OEM_102
+        ["Backslash"] = new uint[] { 0xDC },    // VK_OEM_5
         ["BracketRight"] = new uint[] { 0xDD }, // VK_OEM_6
         ["Quote"] = new uint[] { 0xDE },       // VK_OEM_7
         ["Backquote"] = new uint[] { 0xC0 },   // VK_OEM_3

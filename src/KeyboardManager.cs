@@ -452,6 +452,8 @@ public class KeyboardManager : IDisposable
         {
             // Update for next potential double-press
             lastKeyPressTime = DateTime.Now;
+            // A stop still scheduled by an earlier quick tap would end the session while held.
+            CancelScheduledStop();
 
             // Start transcribing if not already active
             Delegate.KeyboardManagerDidRequestStart();

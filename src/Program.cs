@@ -42,9 +42,9 @@ class Program
 
             // Block until process is terminated
             var tcs = new TaskCompletionSource<bool>();
-            // Ctrl+C is the only shutdown path here; SetResult would throw if the event fired
-            // twice.
-            Console.CancelKeyPress += (s, e) => tcs.SetResult(true);
+            // Ctrl+C is the only shutdown path here; it is cancelled so that the process lives on
+            // through the shutdown below, and a second Ctrl+C during it changes nothing.
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; tcs.TrySetResult(true); };
             await tcs.Task;
         }
         catch (Exception ex)

@@ -56,7 +56,7 @@ public sealed class SlackUserCollector
             users.UnionWith(userMentions);
         }
 
-        var sorted = users.OrderBy(x => x).ToArray();
+        var sorted = users.OrderBy(x => x, StringComparer.Ordinal).ToArray();
         return new Extraction { UserNames = sorted };
     }
 

@@ -30,6 +30,22 @@ public class KeyboardTests
     }
 
     [Fact]
+    public async Task APressAfterTheDoublePressTimeDropsTheStopLeftByAQuickTap()
+    {
+        await using var bridge = await Bridge.Start();
+        bridge.Send("pttStartRequest");
+        bridge.Next("pttStart");
+        Bridge.Eventually(() => bridge.Coordinator!.PTTState == PTTState.Active);
+        // The stop that a quick tap schedules, 1.5 s away so that the press comes before it.
+        var keyboard = typeof(Coordinator).GetField("keyboardManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(bridge.Coordinator);
+        typeof(KeyboardManager).GetMethod("ScheduleStop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(keyboard, new object[] { 1.5 });
+        Bridge.Keys("keydown Control_R");
+        bridge.None("pttStop", 2500);
+        Bridge.Keys("keyup Control_R");
+        bridge.Next("pttStop");
+    }
+
+    [Fact]
     public async Task LockShortcutLocksFromInactiveAndStopsWhenLocked()
     {
         await using var bridge = await Bridge.Start();
@@ -113,6 +129,7 @@ public class KeyboardTests
         Assert.Throws<ArgumentException>(() => new Hotkey("Control+", HotkeyAction.Lock, HotkeyMatchType.Subset));
         Assert.Throws<ArgumentException>(() => new Hotkey("control", HotkeyAction.Lock, HotkeyMatchType.Subset));
         Assert.Equal("NumpadEnter", Hotkey.WebKeyName(0x0D));
+        Assert.Equal("Backslash", Hotkey.WebKeyName(0xDC));
         Assert.Equal("Control", Hotkey.WebKeyName(0xA3));
         Assert.Null(Hotkey.WebKeyName(0x07));
     }

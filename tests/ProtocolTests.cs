@@ -4,13 +4,16 @@ using System.Text.Json.Nodes;
 /// <summary>Start-up and the main app's messages, over the real pipe.</summary>
 public class ProtocolTests
 {
-    static Process StartProgram(string arguments, out List<string> startLines)
+    static Process StartProgram(string arguments, out List<string> startLines, bool inTerminal = false)
     {
         // As a main app starts it: Ctrl+C (SIGINT) ends it even when this process runs with SIGINT
-        // ignored, as a background job of a non-interactive shell does.
-        var program = Process.Start(new ProcessStartInfo("env", "--default-signal=INT mono Program.exe " + arguments)
+        // ignored, as a background job of a non-interactive shell does. Mono raises Ctrl+C as
+        // CancelKeyPress, as Windows does, only in a terminal, which script gives it.
+        var command = "mono Program.exe " + arguments;
+        var program = Process.Start(new ProcessStartInfo("env", "--default-signal=INT " + (inTerminal ? $"TERM=xterm script -qec \"{command}\" /dev/null" : command))
         {
             UseShellExecute = false,
+            RedirectStandardInput = inTerminal,
             RedirectStandardOutput = true,
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
         })!;
@@ -20,6 +23,12 @@ public class ProtocolTests
             startLines.Add(line);
         if (line != null)
             startLines.Add(line);
+        // Mono sets the terminal up, ending with a cleared screen, as the bridge begins to wait
+        // for Ctrl+C.
+        var text = "";
+        int next;
+        while (inTerminal && !text.EndsWith("\x1b[2J") && (next = program.StandardOutput.Read()) >= 0)
+            text += (char)next;
         _ = program.StandardOutput.ReadToEndAsync();
         return program;
     }
@@ -27,12 +36,17 @@ public class ProtocolTests
     [Fact]
     public void StartPrintsReadyAndCtrlCEndsIt()
     {
-        using var program = StartProgram("", out var lines);
+        using var program = StartProgram("", out var lines, inTerminal: true);
         Assert.Equal("Program starting...", lines.First());
         Assert.Contains("Bridge started successfully.", lines);
         Assert.Equal("<||READY||>", lines.Last());
-        Bridge.Run("kill", $"-INT {program.Id}");
+        // A log line names the method that logged it.
+        Assert.Contains(lines, line => line.Contains("NamedPipeTransport.Initialize") && line.EndsWith("Creating Named Pipe Server with name: aqua-bridge-pipe"));
+        program.StandardInput.Write("\x03");
+        program.StandardInput.Flush();
+        // It shuts down and ends by itself, not killed by Ctrl+C.
         Assert.True(program.WaitForExit(10000));
+        Assert.Equal(0, program.ExitCode);
     }
 
     [Fact]

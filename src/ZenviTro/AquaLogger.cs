@@ -26,7 +26,7 @@ public class AquaLogger
         var fileTarget = new FileTarget("file")
         {
             FileName = logFile,
-            Layout = @"${longdate} [${uppercase:${level}}] [${callsite:fileName=true}:${callsite-linenumber}]: ${message}",
+            Layout = @"${longdate} [${uppercase:${level}}] [${callsite:fileName=true:skipFrames=1}:${callsite-linenumber:skipFrames=1}]: ${message}",
             ArchiveAboveSize = 5 * 1024 * 1024, // 5MB
             MaxArchiveFiles = 3
         };
@@ -34,7 +34,7 @@ public class AquaLogger
         // Console target for debug output
         var consoleTarget = new ConsoleTarget("console")
         {
-            Layout = @"${longdate} [${uppercase:${level}}] [${callsite:fileName=true}:${callsite-linenumber}]: ${message}"
+            Layout = @"${longdate} [${uppercase:${level}}] [${callsite:fileName=true:skipFrames=1}:${callsite-linenumber:skipFrames=1}]: ${message}"
         };
 
         config.AddTarget(fileTarget);
