@@ -60,12 +60,14 @@ public sealed class Bridge : IAsyncDisposable
         return ack;
     }
 
+    /// <summary>The Coordinator's own KeyboardManager.</summary>
+    public KeyboardManager Keyboard => (KeyboardManager)typeof(Coordinator).GetField("keyboardManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Coordinator);
+
     /// <summary>Waits until the bridge's keyboard has a shortcut with the key and listens again.</summary>
     public void WaitForShortcut(uint key)
     {
-        var keyboard = typeof(Coordinator).GetField("keyboardManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Coordinator);
         var hotkeys = typeof(KeyboardManager).GetField("hotkeys", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        Eventually(() => ((List<Hotkey>)hotkeys.GetValue(keyboard)).Any(hotkey => hotkey.AllKeyCodes.Contains(key)));
+        Eventually(() => ((List<Hotkey>)hotkeys.GetValue(Keyboard)).Any(hotkey => hotkey.AllKeyCodes.Contains(key)));
         // The shortcuts are set up and listened for in one call on the UI thread.
         UIThreadService.Instance.InvokeAsync(() => { }).Wait();
     }

@@ -37,8 +37,7 @@ public class KeyboardTests
         bridge.Next("pttStart");
         Bridge.Eventually(() => bridge.Coordinator!.PTTState == PTTState.Active);
         // The stop that a quick tap schedules, 1.5 s away so that the press comes before it.
-        var keyboard = typeof(Coordinator).GetField("keyboardManager", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(bridge.Coordinator);
-        typeof(KeyboardManager).GetMethod("ScheduleStop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(keyboard, new object[] { 1.5 });
+        typeof(KeyboardManager).GetMethod("ScheduleStop", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(bridge.Keyboard, new object[] { 1.5 });
         Bridge.Keys("keydown Control_R");
         bridge.None("pttStop", 2500);
         Bridge.Keys("keyup Control_R");
