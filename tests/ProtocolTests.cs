@@ -8,9 +8,10 @@ public class ProtocolTests
     {
         // As a main app starts it: Ctrl+C (SIGINT) ends it even when this process runs with SIGINT
         // ignored, as a background job of a non-interactive shell does. Mono raises Ctrl+C as
-        // CancelKeyPress, as Windows does, only in a terminal, which script gives it.
+        // CancelKeyPress, as Windows does, only in a terminal, which script gives it; its shell
+        // execs Mono, so no shell is left in the terminal for Ctrl+C to end.
         var command = "mono Program.exe " + arguments;
-        var program = Process.Start(new ProcessStartInfo("env", "--default-signal=INT " + (inTerminal ? $"TERM=xterm script -qec \"{command}\" /dev/null" : command))
+        var program = Process.Start(new ProcessStartInfo("env", "--default-signal=INT " + (inTerminal ? $"TERM=xterm script -qec \"exec {command}\" /dev/null" : command))
         {
             UseShellExecute = false,
             RedirectStandardInput = inTerminal,
