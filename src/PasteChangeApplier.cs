@@ -77,7 +77,6 @@ public class PasteChangeApplier : IChangeApplier
 
         // For simple text without commands, use regular paste
         string? savedContents = null;
-        var textCopy = text;
 
         // Save current clipboard contents if we need to avoid clipboard history
         if (AvoidClipboardHistory)
@@ -103,7 +102,7 @@ public class PasteChangeApplier : IChangeApplier
         }
 
         // Copy text to clipboard
-        if (!await CopyToClipboard(textCopy))
+        if (!await CopyToClipboard(text))
         {
             return false;
         }

@@ -29,8 +29,6 @@ public sealed class SlackUserCollector
     /// </summary>
     public Extraction? CollectSlackUsersIfSupported(string? appName, string? processName, AutomationElement? rootElement)
     {
-        var sw = Stopwatch.StartNew();
-        
         if (!IsSlackApp(appName, processName))
         {
             return null;
