@@ -146,9 +146,9 @@ public class Hotkey
         string[] components = keyComboString.Split('+');
         foreach (var comp in components)
         {
-            if (WebToWindowsKeys.TryGetValue(comp.Trim(), out uint[] xKeys))
+            if (WebToWindowsKeys.TryGetValue(comp.Trim(), out uint[] windowsKeys))
             {
-                KeyCodeGroups.Add(new HashSet<uint>(xKeys));
+                KeyCodeGroups.Add(new HashSet<uint>(windowsKeys));
             }
             else
             {

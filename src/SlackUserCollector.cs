@@ -335,7 +335,7 @@ public sealed class SlackUserCollector
     {
         if (string.IsNullOrWhiteSpace(text) || text.Length > 50) return false;
 
-        var trimmed = text.ToLower();
+        var lowerText = text.ToLower();
         var uiNoises = new[]
         {
             // Window controls and navigation UI
@@ -362,7 +362,7 @@ public sealed class SlackUserCollector
 
         // Compared case-insensitively, because the input is lower-cased first and the list is all
         // lower case.
-        if (uiNoises.Contains(trimmed)) return false;
+        if (uiNoises.Contains(lowerText)) return false;
 
         // Skip pure numbers
         if (int.TryParse(text, out _)) return false;
