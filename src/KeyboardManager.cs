@@ -498,7 +498,7 @@ public class KeyboardManager : IDisposable
                 (DateTime.Now - lastKeyPressTime.Value).TotalSeconds < doublePressThresholdSeconds)
             {
                 // This allows time for a second press to make it a double-press
-                ScheduleStop(0.4);
+                ScheduleStop(doublePressThresholdSeconds);
             }
             else
             {
