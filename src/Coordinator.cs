@@ -332,7 +332,7 @@ public class Coordinator : IKeyboardEventDelegate, IAsyncDisposable
             // PttStart goes out before the state becomes Active; if the send throws, the state
             // stays unchanged and no context is gathered.
             messageBroker.SendMessage(Message.Create(MessageType.PttStart, new PttStartPayload(
-                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1.0
+                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             )));
             PTTState = PTTState.Active;
 
